@@ -650,7 +650,7 @@ namespace DBoxMan.UI.Pages
 			{
 				f.FileData.WriteTo(outStream);
 			}
-			Process.Start(fileName);
+			Process.Start(new ProcessStartInfo(fileName) { UseShellExecute = true });
 		}
 
 		private void previewZfoRowTemplate_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
@@ -664,7 +664,7 @@ namespace DBoxMan.UI.Pages
 			{
 				m.FileData.WriteTo(outStream);
 			}
-			Process.Start(fileName);
+			Process.Start(new ProcessStartInfo(fileName) { UseShellExecute = true });
 		}
 
 		private void mainGrid_FilterChanged(object sender, RoutedEventArgs e)
