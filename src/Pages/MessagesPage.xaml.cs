@@ -547,7 +547,11 @@ namespace DBoxMan.UI.Pages
 			var sndMessages = gridSource.Where(m => m.Marked || m.Files.Any(f => f.Marked)).Take(30).ToList();
 			var files = await DBoxCore.PrepareToSend(this, sndMessages);
 			if (files == null)
+			{
+				progressWindow.Close();
+				MainWindow.Instance.Enabled = true;
 				return;
+			}
 
 			if (processException != null)
 			{
@@ -854,7 +858,7 @@ namespace DBoxMan.UI.Pages
 
 							if (startDetail > -1)
 							{
-								var detail = gridControl.GetVisibleDetail(start) as GridControl;
+								var detail = gridControl.GetVisibleDetail(gridControl.GetRowHandleByVisibleIndex(start)) as GridControl;
 								for (int i = startDetail; i < detail.VisibleRowCount; i++)
 								{
 									var item = detail.GetRow(i) as ISelectedHolder;
