@@ -136,9 +136,8 @@ namespace DBoxMan.UI
             catch (Exception err)
             {
                 DBoxMan.Core.Utils.LogException(err);
-                string msg = err.Message;
 
-                DXMessageBox.Show(Instance, string.Format("Nastala chyba. Kontaktujte dodavatele produktu.\r\n({0})", msg),
+                DXMessageBox.Show(Instance, string.Format("Nastala chyba. Kontaktujte dodavatele produktu.\r\n({0})", err.Message),
                     Instance.Title, MessageBoxButton.OK, MessageBoxImage.Error);
 
                 Close();

@@ -824,7 +824,7 @@ namespace DBoxMan.UI.Pages
 								start = 0;
 								ISelectedHolder mrow;
 								if (row is Message)
-									mrow = row as ISelectedHolder;
+									mrow = row;
 								else
 									mrow = rowInfo.View.DataContext as ISelectedHolder;
 								AddSelected(mrow);

@@ -41,8 +41,7 @@ namespace DBoxMan.UI.Pages
 		void newButton_Click(object sender, RoutedEventArgs e)
 		{
 			AddTagWindow newTagWindow = new AddTagWindow();
-			bool? nullableSaved = newTagWindow.ShowDialog();
-			if (nullableSaved != null && (bool)nullableSaved) {
+			if (newTagWindow.ShowDialog() == true) {
 				var result = DBoxCore.AddTag(newTagWindow.Value);
 				gridSource.Add(result);
 			}
